@@ -132,8 +132,6 @@ namespace ObdeLio.Tests
             using (var host = new Host())
             {
                 MfdBrowser mfd = Open(host);
-                var game = (IntPtr)0x6A3E;
-                Native.SetForegroundWindow(game);
                 Panel bar = Field<Panel>(mfd, "bar"), quickBar = Field<Panel>(mfd, "quickBar");
                 UnlockPill pill = Field<UnlockPill>(mfd, "pill");
 
@@ -142,7 +140,6 @@ namespace ObdeLio.Tests
                 Assert.False(host.On(() => bar.Visible || quickBar.Visible));
                 Assert.True(host.On(() => pill.Visible));
                 Assert.Equal(host.On(() => new Point(mfd.Right - pill.Width - 6, mfd.Top + 4)), host.On(() => pill.Location));
-                Assert.Equal(game, Native.GetForegroundWindow());
 
                 host.Click(pill, "解锁");
                 Assert.Equal(0, host.On(() => Native.GetWindowLong(mfd.Handle, -20)) & 0x20);

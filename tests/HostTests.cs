@@ -132,6 +132,7 @@ namespace ObdeLio.Tests
                 Overlay overlay = host.Open<Overlay>();
                 host.Until(() => host.Page(overlay).StartsWith("http://127.0.0.1:8765/?lang=zh&overlay=1"));
                 Assert.EndsWith("→ unlocked", host.Page(overlay));
+                Native.SetForegroundWindow(host.On(() => overlay.Handle));     // shown, it was activated
 
                 host.Menu("锁定 / 解锁悬浮窗穿透");
                 Assert.Equal(0x80020, host.On(() => Native.GetWindowLong(overlay.Handle, -20)) & 0x80020);
@@ -142,6 +143,11 @@ namespace ObdeLio.Tests
                 host.Until(() => host.Open<MfdBrowser>() != null);
                 host.Say(overlay, "browser");
                 host.Until(() => host.Open<MfdBrowser>() == null);
+
+                // Closed by hand, the one overlay only hides and shows again.
+                host.On(() => overlay.Close());
+                host.Menu("显示 / 隐藏悬浮窗");
+                Assert.True(host.On(() => overlay.Visible));
 
                 host.On(() => overlay.Bounds = place);
                 Assert.Equal("130,140,420,260", File.ReadAllText(Path.Combine(data, "overlay.txt")));
