@@ -33,12 +33,16 @@ namespace ObdeLio.Tests
                 string memory = Path.Combine(host.Data, "entertainment_win.txt");
                 Rectangle wa = host.On(() => Screen.PrimaryScreen.WorkingArea);
                 var place = new Rectangle(wa.Left + 80, wa.Bottom - 440, 520, 380);
-                MfdBrowser mfd = Open(host);
-                Assert.Equal(place, host.On(() => mfd.Bounds));
-                Assert.Equal(0.92, host.On(() => mfd.Opacity), 2);
-                Assert.Equal(new Uri("https://www.bilibili.com"), host.On(() => Host.View(mfd).Source));
-
                 var moved = new Rectangle(200, 150, 600, 400);
+                MfdBrowser mfd = null;
+                Action<Rectangle, double, string> opens = (bounds, opacity, url) =>
+                {
+                    mfd = Open(host);
+                    Assert.Equal(bounds, host.On(() => mfd.Bounds));
+                    Assert.Equal(opacity, host.On(() => mfd.Opacity), 2);
+                    Assert.Equal(new Uri(url), host.On(() => Host.View(mfd).Source));
+                };
+                opens(place, 0.92, "https://www.bilibili.com");
                 host.On(() => { mfd.Bounds = moved; mfd.Opacity = 0.6; });
                 host.Type(Field<TextBox>(mfd, "addr"), "example.com");
                 host.Until(() => Host.View(mfd).Source.Host == "example.com");
@@ -46,25 +50,14 @@ namespace ObdeLio.Tests
                 Assert.Null(host.Open<MfdBrowser>());
                 Assert.Equal(new[] { "200,150,600,400,0.60", "https://example.com/" }, File.ReadAllLines(memory));
 
-                mfd = Open(host);
-                Assert.Equal(moved, host.On(() => mfd.Bounds));
-                Assert.Equal(0.6, host.On(() => mfd.Opacity), 2);
-                Assert.Equal(new Uri("https://example.com/"), host.On(() => Host.View(mfd).Source));
+                opens(moved, 0.6, "https://example.com/");
                 host.Click(mfd, "×");
-
                 // Bounds on no screen are dropped and the opacity is clamped.
                 File.WriteAllText(memory, "-9000,-9000,600,400,5\nhttps://example.org/");
-                mfd = Open(host);
-                Assert.Equal(place, host.On(() => mfd.Bounds));
-                Assert.Equal(1.0, host.On(() => mfd.Opacity), 2);
-                Assert.Equal(new Uri("https://example.org/"), host.On(() => Host.View(mfd).Source));
+                opens(place, 1.0, "https://example.org/");
                 host.Click(mfd, "×");
-
                 File.WriteAllText(memory, "broken\nnot an address");
-                mfd = Open(host);
-                Assert.Equal(place, host.On(() => mfd.Bounds));
-                Assert.Equal(0.92, host.On(() => mfd.Opacity), 2);
-                Assert.Equal(new Uri("https://www.bilibili.com"), host.On(() => Host.View(mfd).Source));
+                opens(place, 0.92, "https://www.bilibili.com");
             }
         }
 
