@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -22,14 +21,7 @@ namespace ObdeLio
             Load += async (s, e) =>
             {
                 await view.EnsureCoreWebView2Async(environment);
-                view.CoreWebView2.WebMessageReceived += (ws, we) =>
-                {
-                    // A page message that is not a string (posted as JSON) is no command.
-                    string text;
-                    try { text = we.TryGetWebMessageAsString(); }
-                    catch (ArgumentException) { return; }
-                    Command(text);
-                };
+                view.CoreWebView2.WebMessageReceived += (ws, we) => Command(we.TryGetWebMessageAsString());
                 view.CoreWebView2.Navigate(address);
             };
         }
