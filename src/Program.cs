@@ -114,8 +114,10 @@ namespace ObdeLio
                         while (wake.WaitOne())
                         {
                             if (main == null || main.IsDisposed) break;
+                            // BeginInvoke also throws before Application.Run has made the handle; the
+                            // window is shown then anyway, so only a disposed main ends the waiter.
                             try { main.BeginInvoke(new Action(ShowMain)); }
-                            catch (Exception) { break; }
+                            catch (Exception) { if (main.IsDisposed) break; }
                         }
                     });
                     // As a background thread the waiter does not keep the process alive after

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -35,6 +36,23 @@ namespace ObdeLio.Tests
             {
                 Assert.True(p.WaitForExit(60000));
                 Assert.Equal(3, p.ExitCode);
+            }
+        }
+
+        [Fact]
+        public void AWakeWhileTheHostStartsLeavesLaterWakesRaisingTheWindow()
+        {
+            using (var wake = new EventWaitHandle(false, EventResetMode.AutoReset, "Starboard.Host.Wake"))
+            {
+                // Waiters left by earlier runs in this process each take a wake and end.
+                do wake.Set(); while (!wake.WaitOne(100));
+                wake.Set();     // a second start, before the window exists
+                using (var host = new Host())
+                {
+                    host.Say(host.Main, "hide-to-tray");
+                    wake.Set();
+                    host.Until(() => host.Main.Visible);
+                }
             }
         }
 
