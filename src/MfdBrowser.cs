@@ -241,8 +241,9 @@ namespace ObdeLio
 
         async System.Threading.Tasks.Task InitAsync(string startUrl)
         {
-            // Attribute 33 is passed with the value 2 through DwmSetWindowAttribute.
-            int dark = 2; Native.DwmSetWindowAttribute(Handle, 33, ref dark, 4);
+            // DWMWA_WINDOW_CORNER_PREFERENCE (33) set to DWMWCP_ROUND (2): Windows 11 rounds the
+            // corners of the borderless window too.
+            int roundCorners = 2; Native.DwmSetWindowAttribute(Handle, 33, ref roundCorners, 4);
             Directory.CreateDirectory(profileDir);
             // 指定用户数据目录，使登录状态可持久保存
             var env = await CoreWebView2Environment.CreateAsync(null, profileDir, null);
