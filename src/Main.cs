@@ -39,7 +39,7 @@ namespace ObdeLio
         {
             try
             {
-                object v = Microsoft.Win32.Registry.GetValue(
+                object v = Registry.GetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize",
                     "SystemUsesLightTheme", 0);
                 // A missing value yields the default 0, and a non-DWORD value fails the type

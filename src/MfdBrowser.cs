@@ -71,7 +71,7 @@ namespace ObdeLio
             }
             catch { }
 
-            var onMouseDown = new Action<object, MouseEventArgs>((s, e) =>
+            MouseEventHandler onMouseDown = (s, e) =>
             {
                 if (e.Button == MouseButtons.Left)
                 {
@@ -80,7 +80,7 @@ namespace ObdeLio
                     // area of either bar.
                     Native.SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero);   // WM_NCLBUTTONDOWN / HTCAPTION
                 }
-            });
+            };
 
             bar = new Panel
             {
@@ -90,7 +90,7 @@ namespace ObdeLio
                 Padding = new Padding(4),
             };
             // 空白处拖动窗口
-            bar.MouseDown += new MouseEventHandler((s, e) => onMouseDown(s, e));
+            bar.MouseDown += onMouseDown;
             bar.Paint += (s, e) =>
             {
                 using (var pen = new Pen(Color.FromArgb(30, 44, 65), 1f))
@@ -104,7 +104,7 @@ namespace ObdeLio
                 BackColor = Color.FromArgb(10, 15, 24),
                 Padding = new Padding(5, 3, 5, 3),
             };
-            quickBar.MouseDown += new MouseEventHandler((s, e) => onMouseDown(s, e));
+            quickBar.MouseDown += onMouseDown;
             quickBar.Paint += (s, e) =>
             {
                 using (var pen = new Pen(Color.FromArgb(26, 39, 58), 1f))
@@ -174,7 +174,6 @@ namespace ObdeLio
                 Padding = new Padding(8, 5, 8, 4),
                 BackColor = Color.Transparent,
             };
-            addrFocused = false;
             addrWrap.Paint += (s, e) => PaintAddrWrap(addrWrap, e);
 
             addr.Dock = DockStyle.Fill;

@@ -107,7 +107,7 @@ namespace ObdeLio
                         },
                         toggleBrowser);
 
-                    System.Threading.Thread waiter = new System.Threading.Thread(() =>
+                    Thread waiter = new Thread(() =>
                     {
                         // The auto-reset event releases once per Set, so each extra launch raises
                         // the window once.
